@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using NDesk.Options;
+using Mono.Options;
 
 namespace mw_cert
 {
