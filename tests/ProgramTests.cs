@@ -20,6 +20,7 @@ namespace mw_cert.Tests
 		string Ca => Path.Combine(dir, "ca.pem");
 		string Key => Path.Combine(dir, "key.pem");
 		string Out => Path.Combine(dir, "Net_Security.c");
+		string[] AllInputs => new[] { "-c", Cert, "-r", Ca, "-p", Key, "-o", Out };
 
 		public ProgramTests()
 		{
@@ -70,7 +71,7 @@ namespace mw_cert.Tests
 		[Fact]
 		public void RewriteReplacesAllThreeBlocks()
 		{
-			Run("-c", Cert, "-r", Ca, "-p", Key, "-o", Out);
+			Run(AllInputs);
 			var result = File.ReadAllText(Out);
 
 			var keyLiterals = string.Concat(File.ReadAllLines(Key).Select(line => "\"" + line + "\\r\\n\"\n"));
@@ -92,7 +93,7 @@ namespace mw_cert.Tests
 			var cases = new[] { ("Certificate File", 1), ("CA Certificate File", 3), ("Private Key File", 5), ("Output File", 7) };
 			foreach (var (label, index) in cases)
 			{
-				var args = new[] { "-c", Cert, "-r", Ca, "-p", Key, "-o", Out };
+				var args = AllInputs;
 				args[index] = Path.Combine(dir, "missing.pem");
 				var output = Run(args);
 				Assert.Contains(label + " not found: " + args[index], output);
@@ -104,7 +105,7 @@ namespace mw_cert.Tests
 		public void CertificateWithoutEndLineGetsFallbackInfo()
 		{
 			File.WriteAllLines(Cert, File.ReadAllLines(Cert).Where(line => !line.StartsWith("-----END")));
-			var output = Run("-c", Cert, "-r", Ca, "-p", Key, "-o", Out);
+			var output = Run(AllInputs);
 			var result = File.ReadAllText(Out);
 
 			Assert.StartsWith(Fallback + "\"-----BEGIN CERTIFICATE-----", Block(result, "CERT"));
