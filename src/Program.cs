@@ -142,7 +142,7 @@ namespace mw_cert
 					"// Signature    :\n" +
 					"// Key Size:    :\n" +
 					"// Key Exchange :\n";
-                if (verbosity >= 0)
+                if (verbosity > 0)
 				    Console.WriteLine("\n{0}\n", e);
 				return answer;
 			}

@@ -105,7 +105,7 @@ namespace mw_cert.Tests
 		public void CertificateWithoutEndLineGetsFallbackInfo()
 		{
 			File.WriteAllLines(Cert, File.ReadAllLines(Cert).Where(line => !line.StartsWith("-----END")));
-			var output = Run(AllInputs);
+			var output = Run(AllInputs.Append("-v").ToArray());
 			var result = File.ReadAllText(Out);
 
 			Assert.StartsWith(Fallback + "\"-----BEGIN CERTIFICATE-----", Block(result, "CERT"));
