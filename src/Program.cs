@@ -104,16 +104,16 @@ namespace mw_cert
 			if (start < 0)
 				return null;
 			start += header.Length;
-			// end is the Base64 body's length, not an index; a missing footer makes IndexOf return
-			// -1, so the difference goes negative and null is returned.
-			var end = pemString.IndexOf(footer, start, StringComparison.Ordinal) - start;
+			// A missing footer makes IndexOf return -1, so the length goes negative and null is
+			// returned.
+			var length = pemString.IndexOf(footer, start, StringComparison.Ordinal) - start;
 
-			if (start < 0 || end < 0)
+			if (start < 0 || length < 0)
 				return null;
 
 			// FromBase64String skips whitespace, so the line breaks inside the PEM body need no
 			// stripping.
-			return Convert.FromBase64String(pemString.Substring(start, end));
+			return Convert.FromBase64String(pemString.Substring(start, length));
 		}
 		static string FormatCertificateInfo(string pem)
 		{
